@@ -21,7 +21,6 @@ using com.sap.nw.nwbc.remoting.implementation;
 using com.sap.nw.nwbc.runtime.implementation;
 using com.sap.nw.nwbc.settings;
 using com.sap.nw.nwbc.uiutil.api;
-using com.sap.nw.nwbc.uiutil.util;
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.cache;
 using com.sap.nw.nwbc.util.config;

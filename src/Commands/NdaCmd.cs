@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using com.sap.nw.nwbc.pipelib.NamedPipes;
-using com.sap.nw.nwbc.util.win32.Native;
+using static com.sap.nw.nwbc.util.win32.Native;
 
 namespace com.sap.nw.nwbc.desktopagent.commands
 {

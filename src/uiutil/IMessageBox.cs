@@ -1,0 +1,7 @@
+namespace com.sap.nw.nwbc.uiutil.api
+{
+    public interface IMessageBox
+    {
+        void ShowMessage(string text);
+    }
+}
