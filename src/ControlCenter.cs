@@ -216,6 +216,15 @@ namespace com.sap.nw.nwbc.desktopagent
 
         private void SetBalloonTip(string text, Int32 timeout)
         {
+            // Called from pipe reader threads: the tray icon is used on the UI thread.
+            if (IsHandleCreated)
+            {
+                BeginInvoke((MethodInvoker)delegate
+                {
+                    _notifyIcon.BalloonTipText = text;
+                    _notifyIcon.ShowBalloonTip(timeout);
+                });
+            }
         }
 
         /// <summary>
@@ -1094,9 +1103,8 @@ namespace com.sap.nw.nwbc.desktopagent
 
         private void MenuStatusClick(Object sender, EventArgs e)
         {
-            // CodeBase is a file URI, so the displayed directory keeps its URI prefix rather than
-            // showing a plain path.
-            var path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
+            // Location is a plain file path, so the program's folder is shown without a URI prefix.
+            var path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             MessageBox.Show(path);
         }
 

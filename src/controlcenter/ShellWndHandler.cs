@@ -277,19 +277,23 @@ namespace com.sap.nw.nwbc.desktopagent.controlcenter
             List<string> result = new List<string>();
             foreach (WndData connData in _shellwindows.Values)
             {
-                string dispName = connData.ConnectionName;
+                string dispName = DisplayName(connData);
                 // Example: connection "ERP" with client "100" gives "ERP (100)"; each display name
                 // is listed once.
-                if (!string.IsNullOrEmpty(connData.Client))
-                {
-                    dispName = connData.ConnectionName + " (" + connData.Client + ")";
-                }
                 if (!result.Contains(dispName))
                 {
                     result.Add(dispName);
                 }
             }
             return result;
+        }
+
+        /// <summary>
+        /// The connection name, with the client in brackets when it is set.
+        /// </summary>
+        private static string DisplayName(WndData connData)
+        {
+            return string.IsNullOrEmpty(connData.Client) ? connData.ConnectionName : connData.ConnectionName + " (" + connData.Client + ")";
         }
 
         public List<string> ConnectionNames()
@@ -310,9 +314,8 @@ namespace com.sap.nw.nwbc.desktopagent.controlcenter
             List<IntPtr> result = new List<IntPtr>();
             foreach (WndData connData in _shellwindows.Values)
             {
-                // Unlike Connections, the client is always appended. With a null or empty client
-                // the name is "ERP ()", and only that exact string matches.
-                string dispName = connData.ConnectionName + " (" + connData.Client + ")";
+                // The display name is built as in Connections: "ERP (100)", or "ERP" without client.
+                string dispName = DisplayName(connData);
                 if ((serviceId == connData.ServiceId) || (serviceId == dispName))
                 {
                     result.Add(connData.WndHandle);

@@ -52,6 +52,7 @@ namespace com.sap.nw.nwbc.desktopagent.pipe
             // example prefix "Nda" in process 4242 gives \\.\pipe\Nda-4242.
             this._PipeName = string.Format("\\\\.\\pipe\\{0}-{1}", strPrefix, System.Diagnostics.Process.GetCurrentProcess().Id);
             int num = 1;
+            bool pipeInitialized = false;
             // This loop never returns: each pass creates a fresh pipe instance for the next
             // client, so the caller's thread is blocked for the life of the server.
             for (; (true); )
@@ -72,6 +73,12 @@ namespace com.sap.nw.nwbc.desktopagent.pipe
                     throw new System.ComponentModel.Win32Exception(lastWin32Error, message);
                 }
                 this.VerboseTrace(("Pipe with name " + this._PipeName + " successfully created"));
+                // The first pipe instance exists: raised once.
+                if ((!pipeInitialized))
+                {
+                    pipeInitialized = true;
+                    this.OnPipeInitialized();
+                }
                 this.VerboseTrace("Waiting for client to connect");
                 int lastErr = 0;
                 bool flag;
