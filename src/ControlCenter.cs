@@ -233,6 +233,7 @@ namespace com.sap.nw.nwbc.desktopagent
         /// </summary>
         private void OnPipeClosed(NdaPipeHandler handler)
         {
+            lock (_wndHandler)
             foreach (IntPtr wndHandle in handler.WndHandles)
             {
                 _wndHandler.RemoveShellWindow(wndHandle);
@@ -247,6 +248,8 @@ namespace com.sap.nw.nwbc.desktopagent
         /// </summary>
         private void OnShellCmdReceived(NdaPipeHandler handler, ShellCmd cmd)
         {
+            // The reader threads of all clients call in at once: one at a time works on the window data.
+            lock (_wndHandler)
             switch (cmd.GetCmdName())
             {
                 case "NwbcProcCreated":
@@ -323,6 +326,7 @@ namespace com.sap.nw.nwbc.desktopagent
         private void OnPipeShellCmdAnswer(ShellCmd cmd, ref EncodedParameterMap encodedParamMap)
         {
             string traceString = "NdaControlCenter.OnPipeShellCmdAnswer(\"" + cmd.GetCmdName() + "\")";
+            lock (_wndHandler)
             using (new Footprint(traceString))
             {
                 switch (cmd.GetCmdName())

@@ -64,6 +64,8 @@ namespace com.sap.nw.nwbc.desktopagent.UI
             ShellWndHandler wndHandler = _controlCenter.WndHandler;
             treeView.BeginUpdate();
             treeView.Nodes.Clear();
+            // The pipe reader threads change the window data under this lock (ControlCenter).
+            lock (wndHandler)
             foreach (string connection in wndHandler.Connections())
             {
                 TreeNode connNode = treeView.Nodes.Add(connection, connection);

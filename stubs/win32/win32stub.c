@@ -11,6 +11,7 @@
 #define _GNU_SOURCE
 #include <errno.h>
 #include <fcntl.h>
+#include <poll.h>
 #include <pthread.h>
 #include <stddef.h>
 #include <stdint.h>
@@ -125,6 +126,12 @@ intptr_t CreateNamedPipeRestrictedW(const uint16_t *name) { return create_pipe(n
 int ConnectNamedPipe(intptr_t h, void *overlapped)
 {
     int c;
+    struct pollfd p = { (int)h, POLLIN, 0 };
+    while (poll(&p, 1, -1) < 0 && errno == EINTR)
+        ;
+    /* Refuses further clients (they wait for the next instance): one that connected after the
+     * accept would be dropped when dup3 closes the listening socket. */
+    shutdown((int)h, SHUT_RD);
     while ((c = accept4((int)h, NULL, NULL, SOCK_CLOEXEC)) < 0 && errno == EINTR)
         ;
     if (c < 0)

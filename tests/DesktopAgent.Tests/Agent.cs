@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using com.sap.nw.nwbc.desktopagent;
@@ -29,16 +30,21 @@ namespace DesktopAgent.Tests
             Set("DataFolder", DataFolder);
         }
 
+        /// <summary>
+        /// Changes the settings in memory, in the configuration that ConfigurationManager.AppSettings reads:
+        /// Mono's RefreshSection does not re-read the file, and that file (the test host's) is shared by every
+        /// test run on the machine.
+        /// </summary>
         public static void Set(string key, string value)
         {
-            Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-            config.AppSettings.Settings.Remove(key);
+            const BindingFlags nonPublic = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
+            object system = typeof(ConfigurationManager).GetProperty("ConfigurationSystem", nonPublic).GetValue(null);
+            var settings = ((Configuration)system.GetType().GetProperty("Configuration", nonPublic).GetValue(system)).AppSettings.Settings;
+            settings.Remove(key);
             if (value != null)
             {
-                config.AppSettings.Settings.Add(key, value);
+                settings.Add(key, value);
             }
-            config.Save();
-            ConfigurationManager.RefreshSection("appSettings");
         }
     }
 

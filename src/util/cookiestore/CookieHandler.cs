@@ -7,19 +7,6 @@ namespace com.sap.nw.nwbc.util.cookiestore
 {
     public static class CookieHandler
     {
-        private const string c_cookiePrefix = "set-cookie:";
-        private const string c_cookiePath = "path";
-        private const string c_cookieDomain = "domain";
-        private const string c_cookieSecure = "secure";
-        private const string c_cookieHttpOnly = "httponly";
-        private const string c_cookieMaxAge = "max-age";
-        private const string c_cookieExpires = "expires";
-        private const string c_cookiePort = "port";
-        private const string c_cookieComment = "comment";
-        private const string c_cookieCommentUrl = "commenturl";
-        private const string c_cookieDiscard = "discard";
-        private const string c_cookieVersion = "version";
-
         /// <summary>
         /// The cookie of one Set-Cookie header received from uri (the "set-cookie:" prefix is
         /// optional); null when the header has no name=value or .NET does not accept the name.
@@ -33,9 +20,9 @@ namespace com.sap.nw.nwbc.util.cookiestore
                 return null;
             }
             string header = setCookieHeader.Trim();
-            if (header.StartsWith(c_cookiePrefix, StringComparison.OrdinalIgnoreCase))
+            if (header.StartsWith("set-cookie:", StringComparison.OrdinalIgnoreCase))
             {
-                header = header.Substring(c_cookiePrefix.Length);
+                header = header.Substring("set-cookie:".Length);
             }
             string[] parts = header.Split(';');
             int separator = parts[0].IndexOf('=');
@@ -65,54 +52,54 @@ namespace com.sap.nw.nwbc.util.cookiestore
                 {
                     switch (attribute)
                     {
-                        case c_cookiePath:
+                        case "path":
                             // RFC 6265: a path that does not start with "/" gives the default path.
                             if (value.StartsWith("/"))
                             {
                                 cookie.Path = value;
                             }
                             break;
-                        case c_cookieDomain:
+                        case "domain":
                             cookie.Domain = value;
                             break;
-                        case c_cookieSecure:
+                        case "secure":
                             cookie.Secure = true;
                             break;
-                        case c_cookieHttpOnly:
+                        case "httponly":
                             cookie.HttpOnly = true;
                             break;
-                        case c_cookieMaxAge:
+                        case "max-age":
                             if (int.TryParse(value, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out number))
                             {
                                 cookie.Expires = DateTime.Now.AddSeconds(number);
                                 hasMaxAge = true;
                             }
                             break;
-                        case c_cookieExpires:
+                        case "expires":
                             DateTime expires;
                             if (!hasMaxAge && DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out expires))
                             {
                                 cookie.Expires = expires;
                             }
                             break;
-                        case c_cookiePort:
+                        case "port":
                             // .NET wants the port list quoted; an empty list means the port of uri.
                             cookie.Port = (value.Length > 0) ? "\"" + value + "\"" : "";
                             break;
-                        case c_cookieComment:
+                        case "comment":
                             cookie.Comment = value;
                             break;
-                        case c_cookieCommentUrl:
+                        case "commenturl":
                             Uri commentUri;
                             if (Uri.TryCreate(value, UriKind.Absolute, out commentUri))
                             {
                                 cookie.CommentUri = commentUri;
                             }
                             break;
-                        case c_cookieDiscard:
+                        case "discard":
                             cookie.Discard = true;
                             break;
-                        case c_cookieVersion:
+                        case "version":
                             if (int.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out number))
                             {
                                 cookie.Version = number;
