@@ -82,8 +82,8 @@ namespace com.sap.nw.nwbc.desktopagent
                 var dataReceiverThread = new Thread(() => _pipeServer.CreatePipe("nwbc-desktop-agent")) { Name = "NdaPipeServer" };
                 dataReceiverThread.Start();
                 // Initialize is async void, so the constructor returns before NdaRuntimeUi and
-                // FederatedRuntime are assigned. Pipe commands that arrive before then find
-                // FederatedRuntime still null.
+                // FederatedRuntime are assigned. Pipe commands that arrive before then find no
+                // runtime connection.
                 Initialize();
             }
         }
@@ -337,7 +337,7 @@ namespace com.sap.nw.nwbc.desktopagent
 
                             String connectionName;
                             cmd.GetValue("connectionName", out connectionName);
-                            Connection conn = FederatedRuntime.FindConnection(connectionName);
+                            Connection conn = FederatedRuntime?.FindConnection(connectionName);
                             if (conn != null)
                             {
                                 // Reports Closed unless login data is stored for the connection.
@@ -411,7 +411,7 @@ namespace com.sap.nw.nwbc.desktopagent
                             SapNwbcUrl nwbcUrl = new SapNwbcUrl(url);
 
                             // Fetch all connections from federated runtime.
-                            Connection connection = FederatedRuntime.FindConnectionByUrl(nwbcUrl.LoginUrl);
+                            Connection connection = FederatedRuntime?.FindConnectionByUrl(nwbcUrl.LoginUrl);
                             if (connection != null)
                             {
                                 VerboseTrace("Found suitable connection in complete connections list: " + connection);
@@ -544,10 +544,10 @@ namespace com.sap.nw.nwbc.desktopagent
                             String url;
                             cmd.GetValue("url", out url);
 
-                            // Needs a cookie store for the connection name and a parseable
-                            // absolute URL. new Uri throws on an invalid or null URL.
+                            // A connection without a cookie store has no cookie data. With a
+                            // store, new Uri throws on an invalid or null URL.
                             ICookieStoreInternal cookieStoreInternal = GlobalCookieHandler.Instance.CookieStoreCollection.GetCookieStoreInternal(connectionName);
-                            List<ICookieData> cookieDatas = cookieStoreInternal.GetCookieDatasForUrl(new Uri(url));
+                            List<ICookieData> cookieDatas = cookieStoreInternal?.GetCookieDatasForUrl(new Uri(url));
                             if (cookieDatas != null)
                             {
                                 encodedParamMap.Add("isCookieDataValid", EncodingTools.EncodeForXml(true));
@@ -786,7 +786,7 @@ namespace com.sap.nw.nwbc.desktopagent
                 }
 
                 // The connection is looked up by service ID first, then by name.
-                Connection conn = FederatedRuntime.FindConnectionById(serviceId) ?? FederatedRuntime.FindConnection(connectionName);
+                Connection conn = FederatedRuntime?.FindConnectionById(serviceId) ?? FederatedRuntime?.FindConnection(connectionName);
                 if (conn != null)
                 {
                     conn.SetStatus(ConnectionState.Connected);

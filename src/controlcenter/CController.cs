@@ -24,7 +24,8 @@ namespace com.sap.nw.nwbc.desktopagent.controlcenter
     public class NwbcProcHandler
     {
         /// <summary>
-        /// Keyed by process id, so a process is registered at most once.
+        /// Keyed by process id, so a process is registered at most once. Locked by every method:
+        /// process exits are reported on pool threads.
         /// </summary>
         private readonly Dictionary<int, ProcData> _nwbcProcesses;
         public Action NwbcProcessExited;
@@ -42,6 +43,7 @@ namespace com.sap.nw.nwbc.desktopagent.controlcenter
                 try
                 {
                     // A duplicate or negative id returns false without throwing.
+                    lock (_nwbcProcesses)
                     if ((!_nwbcProcesses.ContainsKey(processId)) && (processId >= 0))
                     {
                         ProcData newNwbcProcess = new ProcData()
@@ -92,11 +94,13 @@ namespace com.sap.nw.nwbc.desktopagent.controlcenter
         {
             using (new Footprint())
             { 
+                lock (_nwbcProcesses)
                 if ((_nwbcProcesses.ContainsKey(processId)) && (processId >= 0))
                 {
                     // Detached so the Process object no longer calls back into this handler after
-                    // removal.
+                    // removal, then released.
                     _nwbcProcesses[processId].NwbcProcess.Exited -= OnNwbcProcessExited;
+                    _nwbcProcesses[processId].NwbcProcess.Dispose();
                     _nwbcProcesses.Remove(processId);
 
                     Log.Verbose("NWBC process with ID = " + processId + " unregistered from Desktop Agent. Current process count = " + _nwbcProcesses.Count);
@@ -110,6 +114,7 @@ namespace com.sap.nw.nwbc.desktopagent.controlcenter
         {
             using (new Footprint())
             {
+                lock (_nwbcProcesses)
                 if ((_nwbcProcesses.ContainsKey(processId)) && (processId >= 0))
                 {
                     // Dictionary.Add throws if this process already holds the handle, and nothing
@@ -127,6 +132,7 @@ namespace com.sap.nw.nwbc.desktopagent.controlcenter
         {
             using (new Footprint())
             {
+                lock (_nwbcProcesses)
                 if ((_nwbcProcesses.ContainsKey(processId)) && (processId >= 0))
                 {
                     ProcData nwbcProcessData = _nwbcProcesses[processId];
@@ -150,6 +156,7 @@ namespace com.sap.nw.nwbc.desktopagent.controlcenter
 
         public int GetProcessCount()
         {
+            lock (_nwbcProcesses)
             return _nwbcProcesses.Count;
         }
     }

@@ -79,8 +79,12 @@ namespace com.sap.nw.nwbc.desktopagent.cookies
         public void RemoveCookieStore(string id)
         {
             // The collection's result is cast to ICookieStoreInternal and asked again for the same
-            // id. The handler is detached from that returned store.
+            // id. The handler is detached from that returned store. An id without a store is ignored.
             ICookieStoreInternal parentCookieStore = (ICookieStoreInternal)_cookieStoreCollection.GetCookieStore(id);
+            if (parentCookieStore == null)
+            {
+                return;
+            }
             CookieStore cookieStore = (CookieStore) parentCookieStore.GetCookieStore(id);
             // Detaching before removal keeps a removed store from still raising this handler's
             // CookieStoreChanged.

@@ -32,6 +32,9 @@ namespace DesktopAgent.Tests
 
                 answer = client.Send("ShellWndGetCookiesForUrl", "connectionName", name, "url", "https://other.example.com/app/home");
                 Assert.Equal("false", answer["isCookieDataValid"]);
+
+                answer = client.Send("ShellWndGetCookiesForUrl", "connectionName", name + "-none", "url", "https://c.example.com/app/home");
+                Assert.Equal("false", answer["isCookieDataValid"]);
             }
         }
 

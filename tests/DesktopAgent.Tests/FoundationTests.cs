@@ -137,5 +137,27 @@ namespace DesktopAgent.Tests
                 Assert.True(exited.Wait(5000));
             }
         }
+
+        [Fact]
+        public void KeepsTrackWhileProcessesExitDuringRegistration()
+        {
+            var handler = new NwbcProcHandler();
+            var children = new List<Process>();
+            var window = new WndData { WndHandle = new IntPtr(1) };
+            var watch = Stopwatch.StartNew();
+            while (watch.ElapsedMilliseconds < 2000)
+            {
+                Process child = Process.Start(new ProcessStartInfo("sleep", "0.01") { UseShellExecute = false });
+                children.Add(child);
+                handler.AddNwbcProcess(child.Id);
+                foreach (Process registered in children)
+                {
+                    handler.RemoveWindowFromProcess(registered.Id, window);
+                }
+            }
+            SpinWait.SpinUntil(() => handler.GetProcessCount() == 0, 5000);
+            Assert.Equal(0, handler.GetProcessCount());
+            children.ForEach(child => child.Dispose());
+        }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using com.sap.nw.nwbc.desktopagent;
 using com.sap.nw.nwbc.desktopagent.Commands;
 using com.sap.nw.nwbc.model.api.runtime;
+using com.sap.nw.nwbc.runtime.implementation;
 using com.sap.nw.nwbc.util;
 using Xunit;
 
@@ -32,6 +33,28 @@ namespace DesktopAgent.Tests
 
                 client.Send("ShellWndSetLoginData", "ConnectionName", other);
                 Assert.Equal("Closed", client.Send("ShellWndGetConnectionState", "connectionName", other)["connectionState"]);
+            }
+        }
+
+        [Fact]
+        public void CommandsBeforeTheRuntimeIsAssignedFindNoConnection()
+        {
+            FederatedRuntime runtime = ControlCenter.FederatedRuntime;
+            using (var client = new TestClient())
+            {
+                // As while Initialize has not yet assigned the runtime (e.g. a configuration message is open).
+                ControlCenter.FederatedRuntime = null;
+                try
+                {
+                    string wnd = client.CreateWindow();
+                    Assert.Equal("Closed", client.Send("ShellWndGetConnectionState", "connectionName", "ERP")["connectionState"]);
+                    SetConnectionName(client, wnd, "svc-erp", "ERP", "https://erp.example.com:8443/sap/flp", "100", "ALICE");
+                    Assert.Equal("false", client.Send(new UrlHandlerGetConnectionForUrl("https://crm.example.com/sap"))["foundConnection"]);
+                }
+                finally
+                {
+                    ControlCenter.FederatedRuntime = runtime;
+                }
             }
         }
 
