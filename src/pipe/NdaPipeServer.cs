@@ -23,96 +23,95 @@ namespace com.sap.nw.nwbc.desktopagent.pipe
     {
         private NdaPipeHandlerCollection _pipeHandler;
         
-        [System.Runtime.InteropServices.DllImportAttribute("browserutil.dll", EntryPoint="CreateNamedPipeMaxInstancesRestrictedW", CharSet=System.Runtime.InteropServices.CharSet.Unicode, SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
-        private static extern Microsoft.Win32.SafeHandles.SafeFileHandle CreateNamedPipeMaxInstancesRestrictedW(string lpName);
+        [DllImport("browserutil.dll", EntryPoint="CreateNamedPipeMaxInstancesRestrictedW", CharSet=CharSet.Unicode, SetLastError=true, CallingConvention=CallingConvention.StdCall)]
+        private static extern SafeFileHandle CreateNamedPipeMaxInstancesRestrictedW(string lpName);
         
-        public event System.EventHandler PipeInitialized;
+        public event EventHandler PipeInitialized;
         
         protected virtual void OnPipeInitialized()
         {
-            System.EventHandler handler = this.PipeInitialized;
-            if ((handler != null))
+            EventHandler handler = this.PipeInitialized;
+            if (handler != null)
             {
-                handler(this, System.EventArgs.Empty);
+                handler(this, EventArgs.Empty);
             }
         }
         
         public void VerboseTrace(string text)
         {
-            com.sap.nw.nwbc.util.trace.Log.Verbose(new string[] {
-                        text});
+            Log.Verbose(text);
             this.FireTraceChanged(text);
         }
         
         public virtual void CreatePipe(string strPrefix)
         {
-            com.sap.nw.nwbc.pipelib.NamedPipes.Config.SetGlobalXML_NS("NwbcDA");
+            Config.SetGlobalXML_NS("NwbcDA");
             this._pipeHandler = new NdaPipeHandlerCollection();
             // The pipe name carries the process id, so each agent process gets its own pipe, for
             // example prefix "Nda" in process 4242 gives \\.\pipe\Nda-4242.
-            this._PipeName = string.Format("\\\\.\\pipe\\{0}-{1}", strPrefix, System.Diagnostics.Process.GetCurrentProcess().Id);
-            int num = 1;
+            this._PipeName = string.Format("\\\\.\\pipe\\{0}-{1}", strPrefix, Process.GetCurrentProcess().Id);
+            int threadNumber = 1;
             bool pipeInitialized = false;
             // This loop never returns: each pass creates a fresh pipe instance for the next
             // client, so the caller's thread is blocked for the life of the server.
-            for (; (true); )
+            while (true)
             {
-                this.VerboseTrace(("ControlCenterPipeServer: Main thread awaiting client connection on " + this._PipeName));
+                this.VerboseTrace("ControlCenterPipeServer: Main thread awaiting client connection on " + this._PipeName);
                 // The short pause between instances keeps a failing or quickly disconnecting
                 // client from turning this loop into a busy spin.
-                System.Threading.Thread.Sleep(100);
-                Microsoft.Win32.SafeHandles.SafeFileHandle hPipe = com.sap.nw.nwbc.desktopagent.pipe.NdaPipeServer.CreateNamedPipeMaxInstancesRestrictedW(this._PipeName);
+                Thread.Sleep(100);
+                SafeFileHandle hPipe = CreateNamedPipeMaxInstancesRestrictedW(this._PipeName);
                 // The error must be read right after the native call, before any other call can
                 // overwrite it.
-                int lastWin32Error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
+                int lastWin32Error = Marshal.GetLastWin32Error();
                 // A failed creation throws and ends the accept loop, so clients that are already
                 // connected keep their threads but no new client can connect.
                 if (hPipe.IsInvalid)
                 {
                     string message = string.Format("Could not create pipe {0} with error {1}", this._PipeName, lastWin32Error);
-                    throw new System.ComponentModel.Win32Exception(lastWin32Error, message);
+                    throw new Win32Exception(lastWin32Error, message);
                 }
-                this.VerboseTrace(("Pipe with name " + this._PipeName + " successfully created"));
+                this.VerboseTrace("Pipe with name " + this._PipeName + " successfully created");
                 // The first pipe instance exists: raised once.
-                if ((!pipeInitialized))
+                if (!pipeInitialized)
                 {
                     pipeInitialized = true;
                     this.OnPipeInitialized();
                 }
                 this.VerboseTrace("Waiting for client to connect");
                 int lastErr = 0;
-                bool flag;
-                if (com.sap.nw.nwbc.pipelib.NamedPipes.NamedPipeInterop.ConnectNamedPipe(hPipe, System.IntPtr.Zero))
+                bool connected;
+                if (NamedPipeInterop.ConnectNamedPipe(hPipe, IntPtr.Zero))
                 {
-                    flag = true;
+                    connected = true;
                 }
                 else
                 {
-                    lastErr = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
+                    lastErr = Marshal.GetLastWin32Error();
                     // Error 535 means a client connected between creating the pipe and this call,
                     // which still counts as connected.
-                    flag = (lastErr == 535);
+                    connected = (lastErr == 535);
                 }
-                this.VerboseTrace(("ConnectNamedPipe returned " + flag.ToString() + " lastErr=" + lastErr));
-                if (flag)
+                this.VerboseTrace("ConnectNamedPipe returned " + connected.ToString() + " lastErr=" + lastErr);
+                if (connected)
                 {
                     this.VerboseTrace("Client connected, creating a processing thread");
                     // The handler is registered before the reader thread starts, so the first
                     // message can already find it by handle.
                     NdaPipeHandler handler = new NdaPipeHandler(hPipe);
                     handler.Client = new NdaPipeClient();
-                    handler.Client.TraceChanged += new NdaPipeClient.TraceTextHandler(this.OnTraceChanged);
+                    handler.Client.TraceChanged += this.OnTraceChanged;
                     this._pipeHandler.Add(handler);
-                    System.Threading.Thread thread = new System.Threading.Thread(delegate ()
+                    Thread thread = new Thread(delegate ()
                     {
                         this.ServerPipeThreadProc(hPipe);
                     });
                     // The name is set after Start, so the first trace lines from the thread may
                     // appear without it.
                     thread.Start();
-                    thread.Name = ("Pipe reader " + num);
-                    this.VerboseTrace(("Created new thread " + thread.Name));
-                    num = (num + 1);
+                    thread.Name = "Pipe reader " + threadNumber;
+                    this.VerboseTrace("Created new thread " + thread.Name);
+                    threadNumber++;
                 }
                 else
                 {
@@ -126,21 +125,20 @@ namespace com.sap.nw.nwbc.desktopagent.pipe
         /// Reads and answers messages from one client until the pipe breaks or reading fails; each
         /// client has its own thread.
         /// </summary>
-        private void ServerPipeThreadProc(Microsoft.Win32.SafeHandles.SafeFileHandle handle)
+        private void ServerPipeThreadProc(SafeFileHandle hPipe)
         {
-            Microsoft.Win32.SafeHandles.SafeFileHandle hPipe = handle;
             try
             {
-                for (; (true); )
+                while (true)
                 {
-                    com.sap.nw.nwbc.pipelib.NamedPipes.PipeMessage msg = this.CreateNewMessage();
+                    PipeMessage msg = this.CreateNewMessage();
                     this.ReadMessage(hPipe, msg);
-                    using (Footprint fp = new Footprint("New message received"))
+                    using (new Footprint("New message received"))
                     {
                         // The answer goes out before the message is handled, so the client is
                         // never kept waiting on the work done in the handlers.
-                        com.sap.nw.nwbc.pipelib.NamedPipes.PipeAnswer answer = this.OnAnswerMessage(msg);
-                        if ((answer != null))
+                        PipeAnswer answer = this.OnAnswerMessage(msg);
+                        if (answer != null)
                         {
                             this.SendAnswer(hPipe, answer);
                         }
@@ -148,18 +146,18 @@ namespace com.sap.nw.nwbc.desktopagent.pipe
                     }
                 }
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 // Error 109 is a disconnect by the client; any other exception is only logged and
                 // the handler stays in the collection.
-                if (e is System.ComponentModel.Win32Exception && ((System.ComponentModel.Win32Exception)e).NativeErrorCode == 109 /*ERROR_BROKEN_PIPE*/)
+                if (e is Win32Exception && ((Win32Exception)e).NativeErrorCode == 109 /*ERROR_BROKEN_PIPE*/)
                 {
                     // A closed handle means the agent itself closed the pipe, so no broken-pipe
                     // event is raised.
-                    if (!handle.IsClosed)
+                    if (!hPipe.IsClosed)
                     {
                         this.VerboseTrace("Server pipe is broken because client disconnected (maybe during shutdown)");
-                        this.OnPipeBroken(hPipe, ((System.ComponentModel.Win32Exception)e).NativeErrorCode);
+                        this.OnPipeBroken(hPipe, ((Win32Exception)e).NativeErrorCode);
                     }
                     else
                     {
@@ -178,27 +176,27 @@ namespace com.sap.nw.nwbc.desktopagent.pipe
             // close named pipe
             if (!hPipe.IsInvalid && !hPipe.IsClosed)
             {
-                com.sap.nw.nwbc.pipelib.NamedPipes.NamedPipeInterop.FlushFileBuffers(hPipe);
-                com.sap.nw.nwbc.pipelib.NamedPipes.NamedPipeInterop.DisconnectNamedPipe(hPipe);
+                NamedPipeInterop.FlushFileBuffers(hPipe);
+                NamedPipeInterop.DisconnectNamedPipe(hPipe);
             }
 
             this.VerboseTrace("Pipe thread finished");
         }
         
-        public void SendAnswer(Microsoft.Win32.SafeHandles.SafeFileHandle hPipe, com.sap.nw.nwbc.pipelib.NamedPipes.PipeAnswer answer)
+        public void SendAnswer(SafeFileHandle hPipe, PipeAnswer answer)
         {
             this.WriteMessage(hPipe, answer);
         }
         
-        protected virtual void OnPipeBroken(Microsoft.Win32.SafeHandles.SafeFileHandle hPipe, int win32ErrorCode)
+        protected virtual void OnPipeBroken(SafeFileHandle hPipe, int win32ErrorCode)
         {
-            this.VerboseTrace(("Pipe broken with code " + win32ErrorCode));
+            this.VerboseTrace("Pipe broken with code " + win32ErrorCode);
             // The handler is looked up by pipe handle; the event is raised even when it is no
             // longer in the collection.
             NdaPipeHandler handler = this._pipeHandler[hPipe];
             if (this._pipeHandler.Contains(handler))
             {
-                handler.Client.TraceChanged -= new com.sap.nw.nwbc.desktopagent.pipe.NdaPipeClient.TraceTextHandler(this.OnTraceChanged);
+                handler.Client.TraceChanged -= this.OnTraceChanged;
                 this._pipeHandler.Remove(handler);
             }
             this.FirePipeBroken(handler);
@@ -208,11 +206,11 @@ namespace com.sap.nw.nwbc.desktopagent.pipe
         /// Builds the reply for one message: subscribers may add parameters, otherwise a default
         /// answer with S_OK is sent.
         /// </summary>
-        protected com.sap.nw.nwbc.pipelib.NamedPipes.PipeAnswer OnAnswerMessage(com.sap.nw.nwbc.pipelib.NamedPipes.PipeMessage msgParam)
+        protected PipeAnswer OnAnswerMessage(PipeMessage msgParam)
         {
-            com.sap.nw.nwbc.pipelib.NamedPipes.PipeAnswer answer = null;
+            PipeAnswer answer = null;
             ShellCmd msg = msgParam as ShellCmd;
-            if ((msg == null))
+            if (msg == null)
             {
                 return null;
             }
@@ -220,37 +218,35 @@ namespace com.sap.nw.nwbc.desktopagent.pipe
             string cmdName = msg.GetCmdName();
             // ShellInitialized gets no answer here; OnMessageReceived opens the return pipe to the
             // client for it.
-            if (((cmdName != null) 
-                        && (cmdName == "ShellInitialized")))
+            if (cmdName != null && cmdName == "ShellInitialized")
             {
                 this.VerboseTrace("ShellWndInitialized arrived, no answer needed.");
                 return null;
             }
-            com.sap.nw.nwbc.pipelib.NamedPipes.Utils.EncodedParameterMap encodedParamMap = null;
+            EncodedParameterMap encodedParamMap = null;
             // Subscribers fill the map through ref; if it stays null the default answer is used.
             this.FireEventAnswered(msg, ref encodedParamMap);
-            if ((encodedParamMap != null))
+            if (encodedParamMap != null)
             {
-                answer = new ShellCmdAnswer(cmdName, com.sap.nw.nwbc.util.win32.Native.HResult.S_OK, "answer contains extra parameter", encodedParamMap);
+                answer = new ShellCmdAnswer(cmdName, Native.HResult.S_OK, "answer contains extra parameter", encodedParamMap);
             }
-            if ((answer == null))
+            if (answer == null)
             {
                 answer = this.GetDefaultAnswer(msg);
             }
-            System.Diagnostics.Trace.Assert(((answer != null) 
-                            || msg.WasAnswered));
+            Trace.Assert(answer != null || msg.WasAnswered);
             return answer;
         }
         
-        private com.sap.nw.nwbc.pipelib.NamedPipes.PipeAnswer GetDefaultAnswer(ShellCmd cmd)
+        private PipeAnswer GetDefaultAnswer(ShellCmd cmd)
         {
-            return new com.sap.nw.nwbc.desktopagent.commands.ShellCmdAnswer(cmd.GetCmdName(), com.sap.nw.nwbc.util.win32.Native.HResult.S_OK, "shell command arrived");
+            return new ShellCmdAnswer(cmd.GetCmdName(), Native.HResult.S_OK, "shell command arrived");
         }
         
         /// <summary>
         /// The message bytes are read as UTF-16 text, so the trace shows the raw parameters.
         /// </summary>
-        public void TraceMsgParams(com.sap.nw.nwbc.pipelib.NamedPipes.PipeMessage msgParam, string prefix)
+        public void TraceMsgParams(PipeMessage msgParam, string prefix)
         {
             byte[] arrParams = msgParam.ToArray();
             String paramText = Encoding.Unicode.GetString(arrParams);
@@ -265,17 +261,17 @@ namespace com.sap.nw.nwbc.desktopagent.pipe
         /// Updates the handler's state for this pipe from the command, then passes it on to
         /// subscribers.
         /// </summary>
-        protected void OnMessageReceived(Microsoft.Win32.SafeHandles.SafeFileHandle hPipe, com.sap.nw.nwbc.pipelib.NamedPipes.PipeMessage msgParam)
+        protected void OnMessageReceived(SafeFileHandle hPipe, PipeMessage msgParam)
         {
             msgParam.TraceVerbose("Received msg");
             TraceMsgParams(msgParam, "Received msg");
             // get pipe handler
             ShellCmd shellCmd = msgParam as ShellCmd;
             NdaPipeHandler currentHandler = _pipeHandler[hPipe];
-            if ((shellCmd != null))
+            if (shellCmd != null)
             {
                 shellCmd.Parse();
-                this.VerboseTrace(("Message received: " + shellCmd.GetCmdName()));
+                this.VerboseTrace("Message received: " + shellCmd.GetCmdName());
 
                 string cmdName = shellCmd.GetCmdName();
                 if (cmdName == "ShellInitialized")
@@ -308,7 +304,7 @@ namespace com.sap.nw.nwbc.desktopagent.pipe
                     shellCmd.GetParameterValue("wndHandle", out wndHandle);
                     // The trace subscription is dropped when any window closes, even if the client
                     // still has other windows.
-                    _pipeHandler[hPipe].Client.TraceChanged -= new com.sap.nw.nwbc.desktopagent.pipe.NdaPipeClient.TraceTextHandler(this.OnTraceChanged);
+                    _pipeHandler[hPipe].Client.TraceChanged -= this.OnTraceChanged;
                     _pipeHandler[hPipe].RemoveWndHandle(wndHandle);
                 }
                 // handle URL scheme
@@ -336,11 +332,11 @@ namespace com.sap.nw.nwbc.desktopagent.pipe
         /// </summary>
         public void SendCloseAllCmd()
         {
-            using (Footprint fp = new Footprint())
+            using (new Footprint())
             {
                 foreach (NdaPipeHandler handler in this._pipeHandler)
                 {
-                    com.sap.nw.nwbc.desktopagent.commands.NdaCloseAllCommand msgClient = new com.sap.nw.nwbc.desktopagent.commands.NdaCloseAllCommand();
+                    NdaCloseAllCommand msgClient = new NdaCloseAllCommand();
                     handler.Client.SendMsg(msgClient);
 
                     VerboseTrace("Send Close All Command to " + handler.Client.Name);
@@ -350,7 +346,7 @@ namespace com.sap.nw.nwbc.desktopagent.pipe
 
         public void SendCloseAllCmd(string connectionName)
         {
-            using (Footprint fp = new Footprint())
+            using (new Footprint())
             {
                 foreach (NdaPipeHandler handler in this._pipeHandler)
                 {
@@ -369,7 +365,7 @@ namespace com.sap.nw.nwbc.desktopagent.pipe
 
         public void SendCloseWndCmd(IntPtr wndHandle)
         {
-            using (Footprint fp = new Footprint())
+            using (new Footprint())
             {
                 // Each window command goes only to the first handler that owns the window; if none
                 // owns it, nothing is sent.
@@ -378,7 +374,7 @@ namespace com.sap.nw.nwbc.desktopagent.pipe
                     if (handler.ConnectedTo(wndHandle))
                     {
                         VerboseTrace("handler is connected against wndHandle(" + wndHandle.ToString() + ")  => Send Close Wnd Command");
-                        com.sap.nw.nwbc.desktopagent.commands.NdaCloseWndCommand msgClient = new com.sap.nw.nwbc.desktopagent.commands.NdaCloseWndCommand(wndHandle);
+                        NdaCloseWndCommand msgClient = new NdaCloseWndCommand(wndHandle);
                         handler.Client.SendMsg(msgClient);
 
                         break;
@@ -389,7 +385,7 @@ namespace com.sap.nw.nwbc.desktopagent.pipe
 
         public void SendActivateWndCmd(IntPtr wndHandle)
         {
-            using (Footprint fp = new Footprint())
+            using (new Footprint())
             {
                 foreach (NdaPipeHandler handler in this._pipeHandler)
                 {
@@ -406,7 +402,7 @@ namespace com.sap.nw.nwbc.desktopagent.pipe
         }
         public void SendAddNewTabCmd(IntPtr wndHandle)
         {
-            using (Footprint fp = new Footprint())
+            using (new Footprint())
             {
                 foreach (NdaPipeHandler handler in this._pipeHandler)
                 {
@@ -425,7 +421,7 @@ namespace com.sap.nw.nwbc.desktopagent.pipe
         // method to send a message to applications embedding the BCL - for URL scheme support
         public void SendHandleShortcutCmd(IntPtr wndHandle, string argument, int type)
         {
-            using (Footprint fp = new Footprint())
+            using (new Footprint())
             {
                 foreach (NdaPipeHandler handler in this._pipeHandler)
                 {
@@ -442,7 +438,7 @@ namespace com.sap.nw.nwbc.desktopagent.pipe
         }
         public void SendRefreshTaskbarJumplistCmd(IntPtr wndHandle)
         {
-            using (Footprint fp = new Footprint())
+            using (new Footprint())
             {
                 foreach (NdaPipeHandler handler in this._pipeHandler)
                 {
@@ -461,7 +457,7 @@ namespace com.sap.nw.nwbc.desktopagent.pipe
         // method to send a message to the clients including tab handling
         public void SendSelectTabCmd(IntPtr wndHandle, string tabId)
         {
-            using (Footprint fp = new Footprint())
+            using (new Footprint())
             {
                 foreach (NdaPipeHandler handler in this._pipeHandler)
                 {
@@ -480,7 +476,7 @@ namespace com.sap.nw.nwbc.desktopagent.pipe
         // method to send a message to the clients including tab handling
         public void SendCloseTabCmd(IntPtr wndHandle, string tabId)
         {
-            using (Footprint fp = new Footprint())
+            using (new Footprint())
             {
                 foreach (NdaPipeHandler handler in this._pipeHandler)
                 {
@@ -498,15 +494,15 @@ namespace com.sap.nw.nwbc.desktopagent.pipe
 
         public void SendRefreshPersistedDataCmd(NdaPipeHandler sourceHandler, string serviceId, PersistedDataType dataType, RefreshDataState refreshState, bool sendBackToSender)
         {
-            using (Footprint fp = new Footprint())
+            using (new Footprint())
             {
                 foreach (NdaPipeHandler handler in this._pipeHandler)
                 {
                     // The sender is skipped unless sendBackToSender is true.
-                    bool sendMessage = (sendBackToSender == true) || (handler != sourceHandler); // send message back to sender or not
+                    bool sendMessage = sendBackToSender || (handler != sourceHandler);
                     if (sendMessage)
                     {
-                        com.sap.nw.nwbc.desktopagent.commands.NdaRefreshPersistedDataCommand msgClient = new com.sap.nw.nwbc.desktopagent.commands.NdaRefreshPersistedDataCommand(serviceId, dataType, refreshState);
+                        NdaRefreshPersistedDataCommand msgClient = new NdaRefreshPersistedDataCommand(serviceId, dataType, refreshState);
                         handler.Client.SendMsg(msgClient);
 
                         VerboseTrace("Send Refresh persisted data cmd to client " + handler.Client.Name);
@@ -517,14 +513,14 @@ namespace com.sap.nw.nwbc.desktopagent.pipe
 
         public void SendCfgPropertyChangedCmd(NdaPipeHandler sourceHandler, string propertyId, string newValue)
         {
-            using (Footprint fp = new Footprint())
+            using (new Footprint())
             {
                 foreach (NdaPipeHandler handler in this._pipeHandler)
                 {
                     // The client that changed the property is never told about its own change.
                     if (handler != sourceHandler)
                     {
-                        com.sap.nw.nwbc.desktopagent.commands.NdaCfgPropertyChangedCommand msgClient = new com.sap.nw.nwbc.desktopagent.commands.NdaCfgPropertyChangedCommand(propertyId, newValue);
+                        NdaCfgPropertyChangedCommand msgClient = new NdaCfgPropertyChangedCommand(propertyId, newValue);
                         handler.Client.SendMsg(msgClient);
 
                         VerboseTrace("Send Cfg property changed cmd to client " + handler.Client.Name);
@@ -535,7 +531,7 @@ namespace com.sap.nw.nwbc.desktopagent.pipe
 
         public void SendGuiConnectionCreated(IntPtr wndHandle, DialogResult result, bool landscapeModified, string description, string appserver, string instanceNumber, string sysId, string router)
         {
-            using (Footprint fp = new Footprint())
+            using (new Footprint())
             {
                 foreach (NdaPipeHandler handler in this._pipeHandler)
                 {
@@ -561,64 +557,64 @@ namespace com.sap.nw.nwbc.desktopagent.pipe
         /// <summary>
         /// Readers use ShellCmd so OnAnswerMessage and OnMessageReceived can parse the message.
         /// </summary>
-        protected virtual com.sap.nw.nwbc.pipelib.NamedPipes.PipeMessage CreateNewMessage()
+        protected virtual PipeMessage CreateNewMessage()
         {
-            return new com.sap.nw.nwbc.desktopagent.commands.ShellCmd();
+            return new ShellCmd();
         }
         
-        public event NdaPipeServer.ShellCmdReceivedHandler ShellCmdReceived;
+        public event ShellCmdReceivedHandler ShellCmdReceived;
         
-        private void FireShellCmdReceived(NdaPipeHandler handler, com.sap.nw.nwbc.desktopagent.commands.ShellCmd msg)
+        private void FireShellCmdReceived(NdaPipeHandler handler, ShellCmd msg)
         {
-            NdaPipeServer.ShellCmdReceivedHandler handler1 = this.ShellCmdReceived;
-            if ((handler1 != null))
+            ShellCmdReceivedHandler evt = this.ShellCmdReceived;
+            if (evt != null)
             {
-                handler1(handler, msg);
+                evt(handler, msg);
             }
         }
         
-        public event NdaPipeServer.EventAnsweredHandler EventAnswered;
+        public event EventAnsweredHandler EventAnswered;
         
-        private void FireEventAnswered(com.sap.nw.nwbc.desktopagent.commands.ShellCmd msg, ref com.sap.nw.nwbc.pipelib.NamedPipes.Utils.EncodedParameterMap encodedParamMap)
+        private void FireEventAnswered(ShellCmd msg, ref EncodedParameterMap encodedParamMap)
         {
-            NdaPipeServer.EventAnsweredHandler handler = this.EventAnswered;
-            if ((handler != null))
+            EventAnsweredHandler handler = this.EventAnswered;
+            if (handler != null)
             {
                 handler(msg, ref encodedParamMap);
             }
         }
         
-        public event NdaPipeServer.PipeClosedHandler PipeClosed;
+        public event PipeClosedHandler PipeClosed;
         
         private void FirePipeBroken(NdaPipeHandler handler)
         {
-            NdaPipeServer.PipeClosedHandler handler1 = this.PipeClosed;
-            if ((handler1 != null))
+            PipeClosedHandler evt = this.PipeClosed;
+            if (evt != null)
             {
-                handler1(handler);
+                evt(handler);
             }
         }
         
-        public event NdaPipeServer.TraceTextHandler TraceChanged;
+        public event TraceTextHandler TraceChanged;
 
 
         private void FireTraceChanged(string traceText)
         {
-            NdaPipeServer.TraceTextHandler handler1 = this.TraceChanged;
-            if ((handler1 != null))
+            TraceTextHandler handler = this.TraceChanged;
+            if (handler != null)
             {
-                handler1(traceText);
+                handler(traceText);
             }
         }
 
         /// <summary>
         /// The map is passed by ref so a subscriber can supply extra answer parameters.
         /// </summary>
-        public delegate void EventAnsweredHandler(com.sap.nw.nwbc.desktopagent.commands.ShellCmd msg, ref com.sap.nw.nwbc.pipelib.NamedPipes.Utils.EncodedParameterMap encodedParamMap);
+        public delegate void EventAnsweredHandler(ShellCmd msg, ref EncodedParameterMap encodedParamMap);
 
         public delegate void PipeClosedHandler(NdaPipeHandler handler);
 
-        public delegate void ShellCmdReceivedHandler(NdaPipeHandler handler, com.sap.nw.nwbc.desktopagent.commands.ShellCmd msg);
+        public delegate void ShellCmdReceivedHandler(NdaPipeHandler handler, ShellCmd msg);
 
         public delegate void TraceTextHandler(string traceText);
     }

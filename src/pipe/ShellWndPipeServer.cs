@@ -1,3 +1,4 @@
+using Microsoft.Win32.SafeHandles;
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -11,33 +12,33 @@ using com.sap.nw.nwbc.desktopagent.commands;
 
 namespace com.sap.nw.nwbc.desktopagent.pipe
 {
-    public class ShellWndPipeServer : com.sap.nw.nwbc.pipelib.NamedPipes.PipeBase
+    public class ShellWndPipeServer : PipeBase
     {
-        private System.Threading.Thread _readerThread;
+        private Thread _readerThread;
         
-        [System.Runtime.InteropServices.DllImportAttribute("browserutil.dll", EntryPoint="CreateNamedPipeRestrictedW", CharSet=System.Runtime.InteropServices.CharSet.Unicode, SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
-        private static extern Microsoft.Win32.SafeHandles.SafeFileHandle CreateNamedPipeRestrictedW(string lpName);
+        [DllImport("browserutil.dll", EntryPoint="CreateNamedPipeRestrictedW", CharSet=CharSet.Unicode, SetLastError=true, CallingConvention=CallingConvention.StdCall)]
+        private static extern SafeFileHandle CreateNamedPipeRestrictedW(string lpName);
         
         /// <summary>
         /// Creates one pipe for a single client; an open pipe is closed first so it is not leaked.
         /// </summary>
         public virtual void CreatePipe(string strPrefix)
         {
-            com.sap.nw.nwbc.pipelib.NamedPipes.Config.SetGlobalXML_NS("NwbcDA");
+            Config.SetGlobalXML_NS("NwbcDA");
             if (this.IsPipeOpen())
             {
-                System.Diagnostics.Trace.Assert(!this._hPipe.IsInvalid);
+                Trace.Assert(!this._hPipe.IsInvalid);
                 this.ClosePipe();
             }
             // A new GUID in each name makes every created pipe unique, even within one process,
             // for example Nda-4242-{guid}.
-            this._PipeName = string.Format("\\\\.\\pipe\\{0}-{1}-{{{2}}}", strPrefix, System.Diagnostics.Process.GetCurrentProcess().Id, System.Guid.NewGuid());
-            this._hPipe = ShellWndPipeServer.CreateNamedPipeRestrictedW(this._PipeName);
+            this._PipeName = string.Format("\\\\.\\pipe\\{0}-{1}-{{{2}}}", strPrefix, Process.GetCurrentProcess().Id, Guid.NewGuid());
+            this._hPipe = CreateNamedPipeRestrictedW(this._PipeName);
             int win32Err = Marshal.GetLastWin32Error();
             if (this._hPipe.IsInvalid)
             {
                 string message = string.Format("Could not create pipe {0} with error {1}", this._PipeName, win32Err);
-                throw new System.ComponentModel.Win32Exception(win32Err, message);
+                throw new Win32Exception(win32Err, message);
             }
         }
         
@@ -49,18 +50,15 @@ namespace com.sap.nw.nwbc.desktopagent.pipe
         {
             if (!this.IsPipeOpen())
             {
-                Log.Error(new string[] {
-                            "WaitForClientMessages: pipe already closed, cannot wait for messages"});
+                Log.Error("WaitForClientMessages: pipe already closed, cannot wait for messages");
                 return;
             }
             if (bInNewThread)
             {
-                this._readerThread = new System.Threading.Thread(this.ServerPipeThreadProc);
+                this._readerThread = new Thread(this.ServerPipeThreadProc);
                 this._readerThread.Start();
                 this._readerThread.Name = "NDA Pipe reader";
-                Log.Debug(new string[] {
-                            "Created new thread ",
-                            this._readerThread.Name});
+                Log.Debug("Created new thread ", this._readerThread.Name);
             }
             else
             {
@@ -68,40 +66,38 @@ namespace com.sap.nw.nwbc.desktopagent.pipe
             }
         }
         
-        protected virtual com.sap.nw.nwbc.pipelib.NamedPipes.PipeAnswer OnAnswerMessage(com.sap.nw.nwbc.pipelib.NamedPipes.PipeMessage msgParam)
+        protected virtual PipeAnswer OnAnswerMessage(PipeMessage msgParam)
         {
             return null;
         }
         
-        protected virtual void OnMessageReceived(com.sap.nw.nwbc.pipelib.NamedPipes.PipeMessage msg, ref com.sap.nw.nwbc.pipelib.NamedPipes.PipeAnswer answer)
+        protected virtual void OnMessageReceived(PipeMessage msg, ref PipeAnswer answer)
         {
             msg.TraceVerbose("Received msg");
-            NdaCmd ndaCmd = msg as com.sap.nw.nwbc.desktopagent.commands.NdaCmd;
-            if ((ndaCmd != null))
+            NdaCmd ndaCmd = msg as NdaCmd;
+            if (ndaCmd != null)
             {
                 ndaCmd.Parse();
-                Log.Verbose(new string[] {
-                            ("Message received: " + ndaCmd.GetCmdName())});
+                Log.Verbose("Message received: " + ndaCmd.GetCmdName());
                 this.FireNdaCmdReceived(ndaCmd);
             }
         }
         
         protected virtual void OnPipeBroken(int win32ErrorCode)
         {
-            Log.Debug(new string[] {
-                        ("Pipe broken with error code " + win32ErrorCode)});
+            Log.Debug("Pipe broken with error code " + win32ErrorCode);
         }
         
-        protected virtual com.sap.nw.nwbc.pipelib.NamedPipes.PipeMessage CreateNewMessage()
+        protected virtual PipeMessage CreateNewMessage()
         {
-            return new com.sap.nw.nwbc.desktopagent.commands.NdaCmd();
+            return new NdaCmd();
         }
         
         /// <summary>
         /// Marks the message as answered so it is not answered a second time after
         /// OnMessageReceived.
         /// </summary>
-        protected virtual void SendAnswer(com.sap.nw.nwbc.pipelib.NamedPipes.PipeAnswer answer, ref com.sap.nw.nwbc.pipelib.NamedPipes.PipeMessage msg)
+        protected virtual void SendAnswer(PipeAnswer answer, ref PipeMessage msg)
         {
             this.WriteMessage(answer);
             msg.WasAnswered = true;
@@ -111,68 +107,61 @@ namespace com.sap.nw.nwbc.desktopagent.pipe
 
         private void ServerPipeThreadProc()
         {
-            Microsoft.Win32.SafeHandles.SafeFileHandle hPipe = this.Handle;
+            SafeFileHandle hPipe = this.Handle;
             try
             {
-                Log.Debug(new string[] {
-                            "Waiting for client to connect"});
+                Log.Debug("Waiting for client to connect");
                 int lastErr = 0;
-                bool flag;
-                if (NamedPipeInterop.ConnectNamedPipe(hPipe, System.IntPtr.Zero))
+                bool connected;
+                if (NamedPipeInterop.ConnectNamedPipe(hPipe, IntPtr.Zero))
                 {
-                    flag = true;
+                    connected = true;
                 }
                 else
                 {
                     lastErr = Marshal.GetLastWin32Error();
                     // Error 535 means the client connected before this call and counts as
                     // connected.
-                    flag = (lastErr == 535);
+                    connected = (lastErr == 535);
                 }
-                Log.Debug(new object[] {
-                            "ConnectNamedPipe returned ",
-                            flag,
-                            ", lastErr=",
-                            lastErr});
+                Log.Debug("ConnectNamedPipe returned ", connected, ", lastErr=", lastErr);
                 // This server connects once and serves one client; once the pipe breaks the thread
                 // ends and no new client is accepted.
-                for (; (true); )
+                while (true)
                 {
                     // take message instance from CreateNewMessage
-                    com.sap.nw.nwbc.pipelib.NamedPipes.PipeMessage msg = this.CreateNewMessage();
+                    PipeMessage msg = this.CreateNewMessage();
                     this.ReadMessage(msg);
-                    using (Footprint fp = new Footprint("New message received"))
+                    using (new Footprint("New message received"))
                     {
-                        com.sap.nw.nwbc.pipelib.NamedPipes.PipeAnswer answer = this.OnAnswerMessage(msg);
-                        if ((answer != null))
+                        PipeAnswer answer = this.OnAnswerMessage(msg);
+                        if (answer != null)
                         {
                             this.SendAnswer(answer, ref msg);
                         }
                         // A handler may set an answer through ref, which is sent only if none was
                         // sent already.
                         this.OnMessageReceived(msg, ref answer);
-                        if (((!msg.WasAnswered && (answer != null)) 
-                                    && (answer != null)))
+                        if (!msg.WasAnswered && answer != null)
                         {
                             this.SendAnswer(answer, ref msg);
                         }
                     }
                 }
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
-                if (((e is System.ComponentModel.Win32Exception) && (((System.ComponentModel.Win32Exception)(e)).NativeErrorCode == 109)))
+                if (e is Win32Exception && ((Win32Exception)e).NativeErrorCode == 109)
                 {
                     // A closed handle means the pipe was closed on purpose, so it is not reported
                     // as broken.
                     if (!this._hPipe.IsClosed)
                     {
-                        this.OnPipeBroken(((System.ComponentModel.Win32Exception)(e)).NativeErrorCode);
+                        this.OnPipeBroken(((Win32Exception)e).NativeErrorCode);
                     }
                     else
                     {
-                        Log.Debug(new string[] {
-                                    "Broken pipe was caused by closing of handle during shutdown"});
+                        Log.Debug("Broken pipe was caused by closing of handle during shutdown");
                     }
                 }
                 else
@@ -187,26 +176,25 @@ namespace com.sap.nw.nwbc.desktopagent.pipe
                 NamedPipeInterop.DisconnectNamedPipe(hPipe);
             }
 
-            Log.Debug(new string[] {
-                        "Pipe thread finished"});
+            Log.Debug("Pipe thread finished");
         }
         
-        public void SendAnswer(com.sap.nw.nwbc.pipelib.NamedPipes.PipeAnswer answer)
+        public void SendAnswer(PipeAnswer answer)
         {
             this.WriteMessage(answer);
         }
         
-        public event ShellWndPipeServer.NdaCmdReceivedHandler NdaCmdReceived;
+        public event NdaCmdReceivedHandler NdaCmdReceived;
         
-        private void FireNdaCmdReceived(com.sap.nw.nwbc.desktopagent.commands.NdaCmd msg)
+        private void FireNdaCmdReceived(NdaCmd msg)
         {
-            ShellWndPipeServer.NdaCmdReceivedHandler handler1 = this.NdaCmdReceived;
-            if ((handler1 != null))
+            NdaCmdReceivedHandler handler = this.NdaCmdReceived;
+            if (handler != null)
             {
-                handler1(msg);
+                handler(msg);
             }
         }
 
-        public delegate void NdaCmdReceivedHandler(com.sap.nw.nwbc.desktopagent.commands.NdaCmd msg);
+        public delegate void NdaCmdReceivedHandler(NdaCmd msg);
     }
 }
