@@ -67,8 +67,8 @@ namespace com.sap.nw.nwbc.desktopagent
 
                 // Lets the listed window messages through the message filter. Client windows can
                 // then reach this form even if they run at a different integrity level.
-                Native.ChangeWindowMessageFilter((uint)0x0006, Native.MSGFLT_ADD);
-                Native.ChangeWindowMessageFilter((uint)0x0112, Native.MSGFLT_ADD);
+                Native.ChangeWindowMessageFilter(0x0006, Native.MSGFLT_ADD);
+                Native.ChangeWindowMessageFilter(0x0112, Native.MSGFLT_ADD);
 
                 _pipeServer.ShellCmdReceived += OnShellCmdReceived;
                 _pipeServer.TraceChanged += OnTraceChanged;
@@ -441,12 +441,10 @@ namespace com.sap.nw.nwbc.desktopagent
                                 type = ConnectionType.SAP_SYSTEM;
                             }
 
-                            // The name is misleading: it is true when the agent's list already
-                            // matched the connection found by the runtime.
-                            Boolean connectionFoundByFedRun = (connection != null);
+                            Boolean connectionFoundInAgentList = (connection != null);
                             connection = connection ?? _wndHandler.FindConnectionByUrl(nwbcUrl.LoginUrl, nwbcUrl.AbapClient, type, nwbcUrl.User, nwbcUrl.Language);
 
-                            if (connection != null && !connectionFoundByFedRun)
+                            if (connection != null && !connectionFoundInAgentList)
                             {
                                 VerboseTrace("Finally found the connection because of the URL in the desktop agent list: " + connection);
                             }

@@ -48,7 +48,7 @@ namespace com.sap.nw.nwbc.desktopagent.controlcenter
         /// Multi-line dump for verbose logging. It lists connection fields only, not handle, state
         /// or tabs.
         /// </summary>
-        public string ToString()
+        public override string ToString()
         {
             string sOut = "Title = " + Title + "\n";
             sOut += "ServiceId = " + ServiceId + "\n";

@@ -62,8 +62,7 @@ namespace com.sap.nw.nwbc.desktopagent.cookies
             // cookies and its Changed subscription, so this method never subscribes a store twice.
             if (_cookieStoreCollection.GetCookieStore(id) == null)
             {
-                bool isNew = true;
-                CookieStore cookieStore = new CookieStore(id, isNew);
+                CookieStore cookieStore = new CookieStore(id, isNew: true);
                 // The handler is attached before the store joins the collection, so every change
                 // the store raises reaches CookieStoreChanged listeners.
                 cookieStore.Changed += OnCookieStoreChanged;
