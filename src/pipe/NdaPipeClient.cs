@@ -26,11 +26,6 @@ namespace com.sap.nw.nwbc.desktopagent.pipe
         {
         }
 
-        public string Name
-        {
-            get { return _PipeName; }
-        }
-
         /// <summary>
         /// Opens the pipe in message read mode. While the pipe is busy or not there yet, it waits
         /// for an instance (WaitTimeout) and tries again; throws Win32Exception when that wait fails.

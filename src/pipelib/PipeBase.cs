@@ -22,6 +22,11 @@ namespace com.sap.nw.nwbc.pipelib.NamedPipes
             get { return _hPipe; }
         }
 
+        public string Name
+        {
+            get { return _PipeName; }
+        }
+
         public bool IsPipeOpen()
         {
             return _hPipe != null && !_hPipe.IsInvalid && !_hPipe.IsClosed;

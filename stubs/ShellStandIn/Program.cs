@@ -14,27 +14,19 @@ using com.sap.nw.nwbc.remoting.implementation;
 
 namespace com.sap.nw.nwbc.stubs.shellstandin
 {
-    /// <summary>
-    /// The client's own pipe, with its name made visible.
-    /// </summary>
-    class StandInPipeServer : ShellWndPipeServer
-    {
-        public string PipeName { get { return _PipeName; } }
-    }
-
     static class Program
     {
         static void Main(string[] args)
         {
-            var server = new StandInPipeServer();
+            var server = new ShellWndPipeServer();
             server.NdaCmdReceived += cmd => Console.WriteLine("command " + cmd.GetCmdName() + ":" + FormatParams(cmd.GetParameterEnumerator()));
             server.CreatePipe("nwbc-shell-standin");
             server.WaitForClientMessages(true);
 
             var client = new NdaPipeClient();
             client.OpenPipe("\\\\.\\pipe\\nwbc-desktop-agent-" + args[0]);
-            client.SendMsg(new NdaCommand("ShellInitialized", "pipeName", EncodingTools.EncodeForXml(server.PipeName)));
-            Console.WriteLine("sent ShellInitialized pipeName=" + server.PipeName);
+            client.SendMsg(new NdaCommand("ShellInitialized", "pipeName", EncodingTools.EncodeForXml(server.Name)));
+            Console.WriteLine("sent ShellInitialized pipeName=" + server.Name);
 
             string line;
             while ((line = Console.ReadLine()) != null)

@@ -128,12 +128,7 @@ namespace DesktopAgent.Tests
     /// </summary>
     public sealed class TestClient : IDisposable
     {
-        private class OwnPipe : ShellWndPipeServer
-        {
-            public string Name { get { return _PipeName; } }
-        }
-
-        private readonly OwnPipe _ownPipe = new OwnPipe();
+        private readonly ShellWndPipeServer _ownPipe = new ShellWndPipeServer();
         private readonly NdaPipeClient _agentPipe = new NdaPipeClient();
         private readonly BlockingCollection<NdaCmd> _received = new BlockingCollection<NdaCmd>();
 
